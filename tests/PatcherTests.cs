@@ -74,9 +74,9 @@ namespace Patcher.Tests
         [Fact]
         public void PatchUpdateEndsPluginReplacesSetupAndLaunchesIt()
         {
-            var plugin = Path.Combine(home, "BFWebStart");
-            File.Copy("/bin/sleep", plugin);
-            using (var running = Process.Start(new ProcessStartInfo(plugin, "60") { UseShellExecute = false }))
+            var pluginProcess = Path.Combine(home, "BFWebStart");
+            File.Copy("/bin/sleep", pluginProcess);
+            using (var running = Process.Start(new ProcessStartInfo(pluginProcess, "60") { UseShellExecute = false }))
             {
                 File.WriteAllText(Path.Combine(Plugin, "setup.exe"), "old");
                 var output = Run("1.2", "key", Url + "setup");
