@@ -30,7 +30,7 @@ namespace Patcher
         }
         static void AddLog(string LogText)
         {
-            sbLog.AppendLine(string.Concat("patcher:", DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss"), " : ", LogText));
+            sbLog.AppendLine(string.Concat("patcher:", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), " : ", LogText));
         }
         static void ShowMessage(string MessageText)
         {
@@ -77,6 +77,7 @@ namespace Patcher
             {
                 ShowMessage(ex.Message);
                 ShowMessage(ex.StackTrace);
+                Environment.ExitCode = 1;
             }
             finally
             {
