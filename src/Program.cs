@@ -114,7 +114,7 @@ namespace Patcher
                 var updateSource = BF_PROGRAM_FILES_PATH + @"\setup.exe";
                 var localNewSource = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\newsetup.exe";
 
-                Client.DownloadFile(new Uri(patchFileLink), System.Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\newsetup.exe");
+                Client.DownloadFile(new Uri(patchFileLink), localNewSource);
                 try
                 {
                     if (File.Exists(updateSource))
