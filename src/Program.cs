@@ -56,7 +56,7 @@ namespace Patcher
                     {
                         Program.ShowMessage("kill process complete");
                     }
-                    string filepath = Program.GetAttachment(patchFileLink, versionNumber);
+                    string fileName = Program.GetAttachment(patchFileLink, versionNumber);
                     if (isLog)
                     {
                         Program.ShowMessage("download attachment complete");
@@ -66,7 +66,7 @@ namespace Patcher
                         Program.ShowMessage("Save version complete");
                     }
 
-                    Process.Start(BF_PROGRAM_FILES_PATH + @"\" + filepath);   // windows 執行
+                    Process.Start(BF_PROGRAM_FILES_PATH + @"\" + fileName);   // windows 執行
                     if (isLog)
                     {
                         Program.ShowMessage("lunch bfwebstart");
@@ -111,19 +111,19 @@ namespace Patcher
                 bool isLog = IsLog;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-                var updateSource = BF_PROGRAM_FILES_PATH + @"\setup.exe";
+                var updateTarget = BF_PROGRAM_FILES_PATH + @"\setup.exe";
                 var localNewSource = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\newsetup.exe";
 
                 Client.DownloadFile(new Uri(patchFileLink), localNewSource);
                 try
                 {
-                    if (File.Exists(updateSource))
+                    if (File.Exists(updateTarget))
                     {
-                        File.Replace(localNewSource, updateSource, System.Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\oldsetup.exe");
+                        File.Replace(localNewSource, updateTarget, System.Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\oldsetup.exe");
                     }
                     else
                     {
-                        File.Copy(localNewSource, updateSource, true);
+                        File.Copy(localNewSource, updateTarget, true);
                     }
                     return "setup.exe";
                 }
@@ -141,8 +141,8 @@ namespace Patcher
                         }
                     }
 
-                    updateSource = BF_PROGRAM_FILES_PATH + @"\setup_" + version + ".exe";
-                    File.Copy(localNewSource, updateSource, true);
+                    updateTarget = BF_PROGRAM_FILES_PATH + @"\setup_" + version + ".exe";
+                    File.Copy(localNewSource, updateTarget, true);
                     return @"setup_" + version + ".exe";
                 }
             }
